@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using CellMenu;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppInterop.Runtime.Runtime;
 using SNetwork;
 using Steamworks;
 using TMPro;

@@ -118,6 +118,8 @@ internal sealed class NetworkLink
     static void Trim<T>(Queue<(T, double)> q, double now) { while (q.Count != 0 && now - q.Peek().Item2 > 60) q.Dequeue(); }
 }
 
+internal enum NetworkSource { None, Steam, Game, Host, HostPending }
+
 internal readonly record struct NetworkTotal(long Rx, long Tx, NetworkSource Source);
 
 internal sealed class PayloadMeter

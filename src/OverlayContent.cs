@@ -5,4 +5,4 @@ namespace TeamModVersions;
 /// </summary>
 internal readonly record struct Rgb(byte R, byte G, byte B);
 
-internal readonly record struct NameRun(string Text, Rgb? Color);
+internal readonly record struct NameRun(string Text, Rgb? Color = null);

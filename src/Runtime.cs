@@ -5,13 +5,10 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
-using BepInEx.Unity.IL2CPP.Utils;
 using Modules;
 using SNetwork;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace TeamModVersions;
 
@@ -57,6 +54,8 @@ internal static class PanelAnchor {
         sample > 0f && float.IsFinite(delta) ? Math.Abs(delta) / sample : 0f;
 }
 
+internal enum PanelLineKind { Header, Hint, Row }
+
 internal readonly record struct PanelLine(PanelLineKind Kind, ModRow? Row, string Text);
 
 internal sealed class PanelModel {
@@ -78,7 +77,7 @@ internal sealed class PanelModel {
     internal int Rows => Sections.Differences.Length + Sections.Matches.Length;
 
     internal static PanelModel Create(PlayerColumn[] columns, bool showMatches, bool rosterConfirmed,
-        string? notice, bool syncError) {
+        string? notice, bool syncError = false) {
         bool solo = columns.Length <= 1;
         // Rows are always built with matches included. Hiding happens only in the lines and
         // display sections below.
@@ -230,6 +229,8 @@ internal sealed class DriverLifetime {
     }
 }
 
+internal enum PressSource { None, Page, Mouse }
+
 internal struct PressOwnership {
     internal const double MaxSeconds = 1d;
     internal bool Armed { get; private set; }
@@ -255,6 +256,8 @@ internal struct PressOwnership {
         return true;
     }
 }
+
+internal enum WheelSource { None, Native, Physical }
 
 internal sealed class WheelRouter {
     internal const float RowsPerNotch = 3f;

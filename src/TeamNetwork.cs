@@ -10,7 +10,6 @@ using HarmonyLib;
 using Steamworks;
 using SNetwork;
 using BepInEx.Logging;
-using BepInEx.Core.Logging.Interpolation;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

@@ -2,6 +2,11 @@ using System.Text.RegularExpressions;
 
 namespace TeamModVersions;
 
+/// <summary>
+/// Agree is the highest known version (shown as Top, ↑) and Differ a lower one (Lower, ↓).
+/// </summary>
+internal enum CellKind { NotSynced, NotReported, UnknownVersion, Agree, Differ, Top = Agree, Lower = Differ }
+
 internal sealed record VersionCell(string Text, CellKind Kind);
 
 internal sealed record ModRow(string Id, string Name, int Players, VersionCell[] Cells);

@@ -46,7 +46,7 @@ namespace TeamModVersions { internal sealed class NetworkService {
 				var r = io.Roster();
 				// The roster must have 1 to 4 distinct non-zero members including self. Otherwise
 				// all state is cleared, and returning here also skips draining.
-				if (r.Scope.Self == 0 || r.Scope.Lobby == 0 || r.ServerTime == 0 || r.Members == null || r.Members.Length < 1 || r.Members.Length > 4 || !r.Members.Contains(r.Scope.Self) || r.Members.Contains(0) || r.Members.Distinct().Count() != r.Members.Length) {
+				if (r.Scope.Self == 0 || r.Scope.Lobby == 0 || r.ServerTime == 0 || r.Members == null || r.Members.Length < 1 || r.Members.Length > 4 || !r.Members.Contains(r.Scope.Self) || r.Members.Contains(0UL) || r.Members.Distinct().Count() != r.Members.Length) {
 					Clear();
 					return;
 				}
@@ -68,7 +68,7 @@ namespace TeamModVersions { internal sealed class NetworkService {
 						draining = true;
 						// 时间戳取同一 roster 的 steamNow，避免另取时钟模型时间。
 						var o = peer.Link.Next(scope, epoch, peer.Epoch, now);
-						o.Issued = r.ServerTime;
+						o = o with { Issued = r.ServerTime };
 						if (io.Send(id, NetworkWire.Encode(o))) peer.Link.Sent(o.Seq, now);
 					}
 					else peer.Link.Pause();
@@ -323,4 +323,19 @@ namespace TeamModVersions { internal sealed class NetworkService {
 		}
 		private sealed class Peer { internal uint Watermark; internal string Accepted; internal NetworkReport Report; internal double ReportAt, Expires;
 			internal ulong Epoch; internal NetworkLink Link = new(); internal NetworkEdge Edge; internal double GapsAt; internal int SteamRouteMs = -1; internal int PreviousNative = -1; }
+	}
+
+	// What NetworkService needs from Steam and the game: the roster, lobby member data, probe
+	// packets and byte counters.
+	internal interface INetworkIO {
+		NetworkRoster Roster();
+		(int Transport, int Estimate) Inspect(ulong peer, bool compatible);
+		int RouteEstimate(ulong peer);
+		string Read(NetworkScope scope, ulong author);
+		void Write(NetworkScope scope, string text);
+		ulong NewEpoch();
+		bool Send(ulong peer, byte[] bytes);
+		bool Receive(out ulong peer, out byte[] bytes);
+		NetworkTotal PayloadTotals();
+		NetworkTotal HostTotals();
 	}}
