@@ -1,6 +1,7 @@
 namespace TeamModVersions;
 
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -65,6 +66,71 @@ internal static class InventoryWire
 
         // The header is the part count, a colon and 64 uppercase hex digits.
         return (n.ToString(CultureInfo.InvariantCulture) + ":" + Digest(b64), parts);
+    }
+
+    internal static bool TryDecode(string header, Func<int, string> readPart, out ModEntry[] mods)
+    {
+        mods = null;
+        // The header must read exactly as Encode writes it: a count of 1 to MaxParts in plain
+        // digits with no leading zero, a colon, then the 64-digit digest. "-" and "" fail here.
+        var colon = header?.IndexOf(':') ?? -1;
+        if (colon < 1 || header.Length != colon + 65 || header[0] == '0'
+            || !int.TryParse(header.AsSpan(0, colon), NumberStyles.None, CultureInfo.InvariantCulture, out var n)
+            || n > MaxParts)
+        {
+            return false;
+        }
+
+        var b64 = new StringBuilder(n * PartSize);
+        for (var i = 0; i < n; i++)
+        {
+            var part = readPart(i);
+            if (string.IsNullOrEmpty(part) || part.Length > PartSize)
+            {
+                return false;
+            }
+            b64.Append(part);
+        }
+
+        // Digest yields uppercase hex, so an ordinal match also refuses a lowercase header.
+        var text = b64.ToString();
+        if (!string.Equals(Digest(text), header.Substring(colon + 1), StringComparison.Ordinal))
+        {
+            return false;
+        }
+
+        try
+        {
+            var packed = Convert.FromBase64String(text);
+            using var gz = new GZipStream(new MemoryStream(packed), CompressionMode.Decompress);
+            using var json = new MemoryStream();
+            var buffer = new byte[16 * 1024];
+            int read;
+            // Inflates in steps and stops as soon as the output passes the budget.
+            while ((read = gz.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                if (json.Length + read > MaxJsonBytes)
+                {
+                    return false;
+                }
+                json.Write(buffer, 0, read);
+            }
+
+            // GZipStream takes a stream cut short after its data, so the trailer's length field
+            // (the last 4 bytes of an 18-byte minimum) must match what was inflated.
+            if (packed.Length < 18 || BinaryPrimitives.ReadUInt32LittleEndian(packed.AsSpan(packed.Length - 4)) != json.Length)
+            {
+                return false;
+            }
+
+            var rows = JsonSerializer.Deserialize<ModEntry[]>(json.GetBuffer().AsSpan(0, (int)json.Length));
+            mods = rows != null && Valid(rows) ? rows : null;
+            return mods != null;
+        }
+        catch (Exception e) when (e is FormatException or InvalidDataException or JsonException)
+        {
+            return false;
+        }
     }
 
     private static bool Valid(ModEntry[] rows)

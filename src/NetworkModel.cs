@@ -125,6 +125,38 @@ internal static class NetworkWire
             && p.Loss is >= -1 and <= 1000 && (p.Ack != 0 || p.HoldMs == 0);
     }
 
+    // A teammate's TNR2 report, accepted only for this lobby and session, written
+    // by that author, with valid edges naming other current members once each.
+    internal static bool Decode(string raw, NetworkRoster roster, ulong author, out NetworkReport report)
+    {
+        report = null;
+        // The buffer holds the largest report (Members rows), so longer text fails
+        // to decode instead of allocating; "-" is not Base64 and fails too.
+        Span<byte> b = stackalloc byte[Header + (Row * Members)];
+        if (string.IsNullOrEmpty(raw) || roster.Members == null
+            || !Convert.TryFromBase64String(raw, b, out var n)) return false;
+        // The exact length rejects the pulse layout and partial rows.
+        b = b[..n];
+        if (n < Header || (n - Header) % Row != 0 || U(b, 0) != ReportMagic
+            || L(b, 4) != roster.Scope.Lobby || U(b, 12) != roster.Scope.Session
+            || L(b, 16) != author) return false;
+        // -1 (0xFFFFFFFF) is "no sample"; any other uint above MaxRate casts below -1.
+        int inRate = (int)U(b, 36), outRate = (int)U(b, 40);
+        if (inRate is < -1 or > MaxRate || outRate is < -1 or > MaxRate) return false;
+        var edges = new NetworkEdge[(n - Header) / Row];
+        for (var i = 0; i < edges.Length; i++)
+        {
+            var o = Header + (Row * i);
+            var e = new NetworkEdge(L(b, o), b[o + 8], S(b, o + 9), S(b, o + 11),
+                S(b, o + 13), S(b, o + 15), b[o + 17]);
+            if (!e.Valid || e.Peer == author || Array.IndexOf(roster.Members, e.Peer) < 0
+                || Array.FindIndex(edges, 0, i, x => x.Peer == e.Peer) >= 0) return false;
+            edges[i] = e;
+        }
+        report = new NetworkReport(L(b, 24), U(b, 32), inRate, outRate, edges);
+        return true;
+    }
+
     // Bounds come from the slice, so no caller passes a stale length.
     private static uint U(ReadOnlySpan<byte> b, int i)
         => BinaryPrimitives.ReadUInt32LittleEndian(b[i..]);
