@@ -112,7 +112,7 @@ namespace BepInEx.Configuration
     {
         internal ConfigEntry(T value) => Value = value;
 
-        public T Value { get; set; }
+        public T Value { get; }
     }
 
     // A plain `[Section]` / `Key = value` file: a bound setting keeps the value a player wrote, and

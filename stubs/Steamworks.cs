@@ -6,18 +6,11 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace Steamworks;
 
-public struct CSteamID : IEquatable<CSteamID>
+public struct CSteamID
 {
     public ulong m_SteamID;
 
     public CSteamID(ulong id) => m_SteamID = id;
-
-    public bool Equals(CSteamID other) => m_SteamID == other.m_SteamID;
-    public override bool Equals(object obj) => obj is CSteamID other && Equals(other);
-    public override int GetHashCode() => m_SteamID.GetHashCode();
-    public override string ToString() => m_SteamID.ToString();
-    public static bool operator ==(CSteamID a, CSteamID b) => a.m_SteamID == b.m_SteamID;
-    public static bool operator !=(CSteamID a, CSteamID b) => a.m_SteamID != b.m_SteamID;
 }
 
 public enum EP2PSend

@@ -60,8 +60,6 @@ public struct Rect
     public float yMax => y + height;
     public Vector2 center => new(x + width / 2, y + height / 2);
     public Vector2 size => new(width, height);
-
-    internal bool Contains(float px, float py) => px >= x && px < x + width && py >= y && py < y + height;
 }
 
 public struct Bounds
@@ -116,8 +114,6 @@ public struct Color
     public static Color black => new(0, 0, 0);
 
     public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
-    public override string ToString() => $"#{(int)MathF.Round(r * 255):X2}{(int)MathF.Round(g * 255):X2}{(int)MathF.Round(b * 255):X2}";
 }
 
 public struct Color32

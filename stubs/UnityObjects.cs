@@ -352,15 +352,8 @@ namespace UnityEngine
         public Font() { }
         public Font(IntPtr pointer) : base(pointer) { }
 
-        internal string[] Families { get => Get<string[]>(); private set => Set(value); }
-
-        // Picks the system font families by name; the stand-in only records them.
-        public static void Internal_CreateDynamicFont(Font font, Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStringArray names, int size)
-        {
-            var families = new string[names.Length];
-            names.CopyTo(families, 0);
-            font.Families = families;
-        }
+        // Builds a font from system families; nothing is rendered here, so there is nothing to build.
+        public static void Internal_CreateDynamicFont(Font font, Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStringArray names, int size) { }
     }
 
     public static class Screen
