@@ -137,6 +137,8 @@ namespace CellMenu
             }
         }
 
+        private void Update() => UpdateButtonPress();
+
         // A fresh main-button press goes to the item whose collider holds the cursor.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateButtonPress()

@@ -2,7 +2,7 @@
 // menu camera) and does the game's own work each frame: seats follow the Steam lobby's members
 // and the bots (the intro ends a second after a seat fills), a little game traffic goes to each
 // teammate once a second over SNet_Core_STEAM.SendBytes, arrived traffic goes to
-// SNet_Replication.RecieveBytes, and UpdateButtonPress handles the main button.
+// SNet_Replication.RecieveBytes. The page's own Update handles the main button.
 using CellMenu;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using SNetwork;
@@ -61,7 +61,6 @@ internal sealed class LoadoutLobby
         var from = default(CSteamID);
         while (SteamNetworking.ReadP2PPacket(inbox, (uint)inbox.Length, ref size, ref from, 0))
             SNet_Replication.RecieveBytes(inbox, size, from.m_SteamID);
-        if (Page.m_isActive) Page.UpdateButtonPress();
     }
 
     // Seats follow the lobby: members by their slot, bots in free slots.
