@@ -386,7 +386,7 @@ public sealed class TeamVersionsDriver : MonoBehaviour
 			Il2CppReferenceArray<TMP_CharacterInfo>? chars = text == null ? null : text.characterInfo;
 			// The info array may be longer than characterCount, but a count beyond the array can't
 			// be read.
-			if (count <= 0 || chars is null || count > chars.Length) return null;
+			if (count <= 0 || chars is null || count > chars.Length) return NameMarkup.Parse(original);
 			var seen = new List<NameChar>(count);
 			bool trusted = true;
 			for (int i = 0; i < count && trusted; i++)
@@ -1210,8 +1210,8 @@ public sealed class TeamVersionsDriver : MonoBehaviour
 			// Black is drawn first and yellow inset on top, which leaves a dark outline.
 			Paint(new Rect(x, y, 4f, 15f), Color.black);
 			Paint(new Rect(x, y, 13f, 4f), Color.black);
-			Paint(new Rect(x, y, 2f, 13f), Accent);
-			Paint(new Rect(x, y, 11f, 2f), Accent);
+			Paint(new Rect(x + 1f, y + 1f, 2f, 13f), Accent);
+			Paint(new Rect(x + 1f, y + 1f, 11f, 2f), Accent);
 		}
 		finally
 		{

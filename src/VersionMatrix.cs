@@ -94,7 +94,7 @@ internal static class Matrix {
             return new ModRow(id, name, entries.Count(x => x is not null), cells);
         }).ToArray();
         static ModRow[] Sort(IEnumerable<ModRow> rows) => rows.OrderByDescending(row => row.Players)
-            .ThenByDescending(row => row.Name, StringComparer.OrdinalIgnoreCase).ThenBy(row => row.Id, StringComparer.Ordinal).ToArray();
+            .ThenBy(row => row.Name, StringComparer.OrdinalIgnoreCase).ThenBy(row => row.Id, StringComparer.Ordinal).ToArray();
         // Agree compares numerically, so the text check keeps "1.2" and "1.2.0" out of matches.
         bool confirmedUnanimous(ModRow row) => rosterConfirmed && players.Count > 0 && row.Players == players.Count
             && row.Cells.All(cell => cell.Kind == CellKind.Agree && string.Equals(cell.Text, row.Cells[0].Text, StringComparison.Ordinal));

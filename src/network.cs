@@ -152,7 +152,7 @@ namespace TeamModVersions { internal sealed class NetworkService {
 				p.Watermark = rep.Issued; p.Report = rep; p.Accepted = raw;
 				// ReportAt is backdated by the report's server-side age. For example, with
 				// now=100, ServerTime=1010 and Issued=1006, ReportAt=96 and Expires=111.
-				p.ReportAt = now - (r.ServerTime - rep.Issued); p.Expires = p.ReportAt + 15;
+				p.ReportAt = now - Math.Max(0, (double)r.ServerTime - rep.Issued); p.Expires = p.ReportAt + 15;
 				return;
 			}
 			// The watermark is kept, so an older or replayed report cannot be accepted later.

@@ -56,7 +56,8 @@ public class MatrixTests
         Assert.Equal(["text", "part"], shown.Differences.Select(r => r.Id));
         Assert.Equal([CellKind.Top, CellKind.Top], shown.Differences[0].Cells.Select(c => c.Kind));
         Assert.Equal((0, 2), (Matrix.Build(team).Matches.Length, Matrix.Build(team).Differences.Length));
-        Assert.Equal((0, 3), (Matrix.Build(team, true, false).Matches.Length, Matrix.Build(team, true, false).Differences.Length));
+        Assert.Empty(Matrix.Build(team, true, false).Matches);
+        Assert.Equal(["same", "text", "part"], Matrix.Build(team, true, false).Differences.Select(r => r.Id));
     }
 
     [Fact]

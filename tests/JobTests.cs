@@ -110,9 +110,13 @@ public class JobTests
         }
         using var p = new Player();
         p.Member(Mate, "Bob", 1, Mods("1.0.0"));
+        p.Frames();
+        // The lobby's own text carries colours that the network nickname lacks.
+        p.Lobby.Page.m_playerLobbyBars[1].m_nickText.text = "<color=#ff0000>Bob</color>";
         p.Open(1);
         Assert.Equal(["团队模组版本差异", "关闭", "已同步 2/2 人 · 仅比较已加载的 BepInEx 插件", "模组名称", "Alice（你）", "所选", "Bob", "差异 / 待核对 · 1", "Extra"],
             Labels.Take(9));
+        Assert.Equal((1f, 0f, 0f), GUI.LastRepaint.Where(d => d.Text == "Bob").Select(d => (d.Color.r, d.Color.g, d.Color.b)).Single());
         Assert.StartsWith("↑ 已知最高", Labels[^1]);
     }
 

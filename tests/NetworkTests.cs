@@ -215,6 +215,7 @@ sealed class Pair
         internal End Peer;
         internal ulong[] Members = members;
         internal uint? Server;
+        internal double Skew;
         internal Func<int, bool> Drop = _ => false;
         internal Func<int, double> Delay = _ => 0;
         internal Func<double, NetworkTotal> Payload = _ => new(-1, -1, NetworkSource.None);
@@ -222,7 +223,7 @@ sealed class Pair
         internal string Card(ulong id) => Service.SlotText(id, id == self, false);
         internal void Restart() => service = null;
 
-        public NetworkRoster Roster() => new(new(9, 3, self), Members, Server ?? (uint)(1000 + pair.Clock));
+        public NetworkRoster Roster() => new(new(9, 3, self), Members, Server ?? (uint)(1000 + Skew + pair.Clock));
         public (int Transport, int Estimate) Inspect(ulong peer, bool compatible) => compatible ? (1, -1) : (0, -1);
         public int RouteEstimate(ulong peer) => -1;
         public string Read(NetworkScope scope, ulong author) => pair.Board.GetValueOrDefault(author, "");
@@ -284,6 +285,12 @@ public class NetworkServiceTests
         net.Run(9);
         net.Run(30, b: false);
         Assert.EndsWith("队友报告已过期", net.A.Card(2));
+        // B's clock runs 2 s ahead and A reads each report a second after it is issued, so the
+        // report is stamped a second ahead of A's server time: it is taken, and probing starts.
+        net = new Pair();
+        net.B.Skew = 2;
+        net.Run(10);
+        Assert.Contains("本机: 直连探针", net.A.Card(2));
     }
 
     [Fact]
