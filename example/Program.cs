@@ -130,5 +130,6 @@ static void Show(CM_PageLoadout page)
     }
     Console.WriteLine("== panel");
     foreach (var label in GUI.LastRepaint.Where(d => d.Text != null))
-        Console.WriteLine($"{label.Text} {Box(label.Rect.x, label.Rect.y, label.Rect.width, label.Rect.height)}");
+        Console.WriteLine($"{label.Text} {Box(label.Rect.x, label.Rect.y, label.Rect.width, label.Rect.height)} #{Hex(label.Color.r)}{Hex(label.Color.g)}{Hex(label.Color.b)}");
+    static string Hex(float v) => ((int)Math.Round(v * 255)).ToString("X2", CultureInfo.InvariantCulture);
 }
