@@ -95,7 +95,7 @@ static class NameMarkup
         var colors = new List<Rgb?>();
         int upper = 0, lower = 0;
         Rgb? fragColor = null;
-        bool fragUpper = false, fragLower = false;
+        bool fragUpper = false, fragLower = false, noparse = false;
 
         // Only the run count is capped here; total length is not.
         for (int i = 0; i < raw.Length && runs.Count < MaxRuns;)
@@ -103,9 +103,11 @@ static class NameMarkup
             char ch = raw[i];
 
             // A '<' that does not start a recognized tag falls through and is kept as literal
-            // text.
-            if (ch == '<' && TryReadTag(raw, i, out int next, out string inner))
+            // text, as does every tag inside noparse but its close.
+            if (ch == '<' && TryReadTag(raw, i, out int next, out string inner)
+                && (!noparse || inner.Trim().Equals("/noparse", StringComparison.OrdinalIgnoreCase)))
             {
+                noparse = inner.Trim().Equals("noparse", StringComparison.OrdinalIgnoreCase);
                 ApplyTag(inner, colors, ref upper, ref lower);
                 i = next;
                 var cur = Current(colors);

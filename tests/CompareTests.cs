@@ -160,6 +160,7 @@ public class NameMarkupTests
         Assert.Equal("a<b", Parse("a<b"));
         string far = "<color=" + new string(' ', 60) + "red>a";
         Assert.Equal(far, Parse(far));
+        Assert.Equal("<color=red>a</color>|b#FF0000", Parse("<noparse><color=red>a</color></noparse><color=red>b"));
     }
 
     [Fact]
