@@ -33,7 +33,7 @@ internal static class HudCard
                     .Replace("该端", "").Replace("接收", "收").Replace("发送", "发")
                     .Replace(" KiB/s", "").Replace("未知", "—");
             }
-            else if (l.StartsWith("→ ", StringComparison.Ordinal) && i < HudCard.Rows)
+            else if (l.StartsWith("→ ", StringComparison.Ordinal) && i < Rows)
             {
                 var rtt = l.Replace("（", " ").Replace("） ", "    ").Replace(" ms", "");
                 var probe = "/—    —/—";

@@ -208,7 +208,7 @@ internal sealed class LobbyButtons
             // The button may reach just short of the nearest seat on the right, or of the nearest
             // on the left when none lies right. Example: box.Left 10 and a right neighbour 300
             // away give a limit of 306.
-            float right = box.Left + (float.IsFinite(rightGap) ? rightGap : leftGap) - 4;
+            float right = box.Left + (float.IsFinite(rightGap) ? rightGap : leftGap) - ButtonLayout.Gap;
             if (camera != null)
             {
                 // Skip seats off screen and clip to the screen's right edge.
@@ -220,7 +220,7 @@ internal sealed class LobbyButtons
                 // The point on the right viewport edge at the same height and depth caps the
                 // width.
                 var edge = camera.ViewportToWorldPoint(new(1, screen.y, screen.z));
-                right = Math.Min(right, parent.InverseTransformPoint(edge).x - 4);
+                right = Math.Min(right, parent.InverseTransformPoint(edge).x - ButtonLayout.Gap);
             }
             var place = ButtonLayout.Place(seat.Player, seat.Local, box, null, right, taken);
             if (place is not { } rect) continue;
@@ -455,8 +455,8 @@ internal sealed class LobbyButtons
             hit.autoTiling = false;
             hit.edgeRadius = 0;
             hit.offset = Vector2.zero;
-            controlled.SetText("模组对照");
-            label.text = "模组对照";
+            controlled.SetText(ButtonLayout.Caption);
+            label.text = ButtonLayout.Caption;
             label.color = new Color32(255, 212, 76, 255);
             label.fontStyle = FontStyles.Bold;
             label.enableWordWrapping = false;

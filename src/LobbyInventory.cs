@@ -20,7 +20,7 @@ internal sealed class LobbyInventory
     /// Member-data key for the header. A value of "-" means this player publishes no list. The
     /// parts live under InventoryWire.PartKey(index).
     /// </summary>
-    private const string VersionKey = "hc.tmv.v1";
+    private const string VersionKey = InventoryWire.HeaderKey;
 
     /// <summary>
     /// Keyed by Steam ID. Raw is the header value the list was decoded from, so an unchanged header

@@ -83,7 +83,7 @@ internal sealed class LobbyNetworkHud{
     static void Rule(
       UnityEngine.SpriteRenderer plate,Transform parent,Sprite sprite,int layer,bool tab,bool bot
     ){
-      var width=tab?0.23f:1f;const float height=0.025f;
+      var width=tab?FieldTerminalTheme.TabWidth:1f;const float height=FieldTerminalTheme.RuleHeight;
       var o=new GameObject(tab?"ChannelTab":"HeaderRule"){layer=layer};var t=o.transform;
       t.SetParent(parent,false);
       // The plate is a unit square centred on its origin, so these offsets align the rule to its
@@ -91,7 +91,7 @@ internal sealed class LobbyNetworkHud{
       // y = (1 - 0.025) / 2 = 0.4875, which puts its top edge at 0.5.
       t.localPosition=new Vector3((width-1)/2,(1f-height)/2,0);t.localScale=new Vector3(width,height,1);
       var r=o.AddComponent<UnityEngine.SpriteRenderer>();r.sprite=sprite;
-      r.color=Tint(tab&&!bot?0xF5DE36:0xE1E5E1,tab?1:0.4f);
+      r.color=Tint(tab&&!bot?FieldTerminalTheme.Accent:FieldTerminalTheme.Quiet,tab?1:0.4f);
       r.sortingLayerID=plate.sortingLayerID;r.sortingOrder=plate.sortingOrder+(tab?2:1);
     }
     void Attach(Seat seat,TMPro.TextMeshPro template,int slot){
@@ -102,10 +102,10 @@ internal sealed class LobbyNetworkHud{
         label.gameObject.SetActive(false);
         label.gameObject.name=$"ConflictModList_Network_{slot}";label.enabled=true;label.renderer.enabled=true;
         label.fontStyle&=~FontStyles.UpperCase;label.enableAutoSizing=false;
-        label.fontSize=25;label.richText=true;label.enableWordWrapping=false;
+        label.fontSize=FieldTerminalTheme.Type;label.richText=true;label.enableWordWrapping=false;
         label.overflowMode=TextOverflowModes.Overflow;label.color=Color.white;
         label.margin=Vector4.zero;label.alignment=TextAlignmentOptions.BottomLeft;
-        var outline=new Color32(12,12,12,255);label.outlineColor=outline;label.outlineWidth=0.2f;
+        label.outlineColor=new Color32(FieldTerminalTheme.OutlineGray,FieldTerminalTheme.OutlineGray,FieldTerminalTheme.OutlineGray,255);label.outlineWidth=FieldTerminalTheme.OutlineWidth;
 
         // With the pivot at zero, localPosition sets the label's bottom-left corner.
         var current=label.rectTransform;current.anchorMin=current.anchorMax=new Vector2(0.5f,0.5f);current.pivot=Vector2.zero;
@@ -115,7 +115,7 @@ internal sealed class LobbyNetworkHud{
         // A one-pixel rect at one pixel per unit makes a 1x1 unit sprite, so the plate's scale
         // equals its size.
         if(square==null)square=Sprite.Create(Texture2D.whiteTexture,new Rect(0,0,1,1),new Vector2(.5f,.5f),1,0,SpriteMeshType.FullRect);
-        sprite.sprite=square;sprite.color=Tint(0x212522,0);
+        sprite.sprite=square;sprite.color=Tint(FieldTerminalTheme.Base,FieldTerminalTheme.Opacity);
         sprite.sortingLayerID=label.renderer.sortingLayerID;
         sprite.sortingOrder=label.renderer.sortingOrder;
         // Backdrop, then the rules, then the glyphs on top.
@@ -149,8 +149,8 @@ internal sealed class LobbyNetworkHud{
                     var preferred=label.GetPreferredValues(shown);
                     // Six units on each axis plus a margin of 3 gives a 3-unit border on every
                     // side.
-                    current.sizeDelta=new(Math.Max(1,preferred.x)+6,Math.Max(1,preferred.y)+6);
-                    label.margin=new(3,3,3,3);
+                    current.sizeDelta=new(Math.Max(1,preferred.x)+2*FieldTerminalTheme.Pad,Math.Max(1,preferred.y)+2*FieldTerminalTheme.Pad);
+                    label.margin=new(FieldTerminalTheme.Pad,FieldTerminalTheme.Pad,FieldTerminalTheme.Pad,FieldTerminalTheme.Pad);
                     var lineSize=current.sizeDelta;
                     seat.Plate.localScale=new(lineSize.x,lineSize.y,1);
                     // The label spans from 0 to its size, so the centred plate sits at half the

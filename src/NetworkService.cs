@@ -144,7 +144,7 @@ namespace TeamModVersions { internal sealed class NetworkService {
 			string raw = io.Read(scope, id);
 			// An unchanged, unexpired report under 15 seconds old that names only current members
 			// is kept without decoding again.
-			if (p.Report != null && p.Accepted == raw && now <= p.Expires && r.ServerTime >= p.Report.Issued && r.ServerTime - p.Report.Issued <= 15 && p.Report.Edges.All(e => r.Members.Contains(e.Peer))) return;
+			if (p.Report != null && p.Accepted == raw && now <= p.Expires && r.ServerTime >= p.Report.Issued && r.ServerTime - p.Report.Issued <= NetworkWire.Ttl && p.Report.Edges.All(e => r.Members.Contains(e.Peer))) return;
 			if (NetworkWire.Decode(raw, r, id, out var rep) && rep.Issued > p.Watermark) {
 				// A new peer epoch starts a fresh link, so sequence state from the earlier session
 				// is not mixed in.
@@ -152,7 +152,7 @@ namespace TeamModVersions { internal sealed class NetworkService {
 				p.Watermark = rep.Issued; p.Report = rep; p.Accepted = raw;
 				// ReportAt is backdated by the report's server-side age. For example, with
 				// now=100, ServerTime=1010 and Issued=1006, ReportAt=96 and Expires=111.
-				p.ReportAt = now - Math.Max(0, (double)r.ServerTime - rep.Issued); p.Expires = p.ReportAt + 15;
+				p.ReportAt = now - Math.Max(0, (double)r.ServerTime - rep.Issued); p.Expires = p.ReportAt + NetworkWire.Ttl;
 				return;
 			}
 			// The watermark is kept, so an older or replayed report cannot be accepted later.
@@ -192,7 +192,7 @@ namespace TeamModVersions { internal sealed class NetworkService {
 			if (raw.Route is >= 1 and <= 4 && now - peer.GapsAt > 15) raw = raw with { Rx = -1, Tx = -1 };
 			// A reading is current while its age plus the time since the sample stays within 15
 			// seconds. Past that, probe routes keep only gap figures.
-			if (raw.Peer == 0 || now - sampled + raw.Age <= 15) return raw;
+			if (raw.Peer == 0 || now - sampled + raw.Age <= NetworkWire.Ttl) return raw;
 			return raw.Route is 1 or 2 && (raw.Rx >= 0 || raw.Tx >= 0) ? raw with { Rtt = -1, Jitter = -1 } : default;
 		}
 		private string ProbeNote(Peer peer, NetworkEdge e) => peer.Report == null || now > peer.Expires
@@ -241,7 +241,7 @@ namespace TeamModVersions { internal sealed class NetworkService {
 			foreach (var id in peers.Keys.Prepend(scope.Self).Where(id => id != selected)) {
 				var edge = Array.Find(edges, x => x.Peer == id);
 				// Report edges older than 15 seconds at display time are treated as absent.
-				if (!self && edge.Peer != 0 && now - target.ReportAt + edge.Age > 15) edge = default;
+				if (!self && edge.Peer != 0 && now - target.ReportAt + edge.Age > NetworkWire.Ttl) edge = default;
 				bool probed = edge.Route is >= 1 and <= 4;
 				string state = edge.Route switch {
 					1 => "直连探针", 2 => "中继探针",
@@ -316,7 +316,7 @@ namespace TeamModVersions { internal sealed class NetworkService {
 			// Returns -1 when there is no previous timestamp, the interval is not positive or is
 			// NaN, a counter is unknown or went backwards, or the rate exceeds 1e9 bytes per
 			// second.
-			if (since <= 0 || !(dt > 0) || before < 0 || after < before || !((after - before) / dt <= 1_000_000_000)) return -1;
+			if (since <= 0 || !(dt > 0) || before < 0 || after < before || !((after - before) / dt <= NetworkWire.MaxRate)) return -1;
 			// Any non-zero traffic shows at least 1. For example, 1500 bytes over 2 seconds gives
 			// 750.
 			return after == before ? 0 : Math.Max(1, (int)Math.Round((after - before) / dt));

@@ -203,8 +203,8 @@ namespace TeamModVersions
                     RouteMarkerPublication.Result result = routePublication.Sync(
                         Environment.TickCount64,
                         value,
-                        () => SteamMatchmaking.GetLobbyMemberData(lobby, new CSteamID(scope.Self), "tmv.ping"),
-                        text => SteamMatchmaking.SetLobbyMemberData(lobby, "tmv.ping", text));
+                        () => SteamMatchmaking.GetLobbyMemberData(lobby, new CSteamID(scope.Self), SteamRouteEstimate.Key),
+                        text => SteamMatchmaking.SetLobbyMemberData(lobby, SteamRouteEstimate.Key, text));
                     if (result == RouteMarkerPublication.Result.Visible)
                         Plugin.Logger.LogInfo($"[Steam 路由估值] 本机大厅标记已回读（{value.Length} 字符）；尚未确认队友收到");
                     else if (result == RouteMarkerPublication.Result.Missing)
@@ -224,7 +224,7 @@ namespace TeamModVersions
                 string text = null;
                 try
                 {
-                    text = SteamMatchmaking.GetLobbyMemberData(lobby, new CSteamID(author), "tmv.ping");
+                    text = SteamMatchmaking.GetLobbyMemberData(lobby, new CSteamID(author), SteamRouteEstimate.Key);
                 }
                 catch (Exception error)
                 {
@@ -269,14 +269,14 @@ namespace TeamModVersions
             public string Read(NetworkScope scope, ulong author)
             {
                 return SteamMatchmaking.GetLobbyMemberData(
-                    new CSteamID(scope.Lobby), new CSteamID(author), "tmv.net2");
+                    new CSteamID(scope.Lobby), new CSteamID(author), NetworkWire.Key);
             }
             public void Write(NetworkScope scope, string text)
             {
                 // Discard a network-thread write if the lobby changed after Tick captured its key.
                 if (scope.Lobby != 0 && Current() == scope)
                     SteamMatchmaking.SetLobbyMemberData(
-                        new CSteamID(scope.Lobby), "tmv.net2", text);
+                        new CSteamID(scope.Lobby), NetworkWire.Key, text);
             }
             /// <summary>
             /// Zero is rejected, so an epoch is always nonzero. With 8 random bytes a retry is
@@ -304,12 +304,12 @@ namespace TeamModVersions
                 peer = 0;
                 bytes = Array.Empty<byte>();
                 // The buffer is one byte larger than the accepted size.
-                buffer ??= new Il2CppStructArray<byte>(53);
+                buffer ??= new Il2CppStructArray<byte>(NetworkWire.PulseSize + 1);
                 uint size = 0;
                 CSteamID remote = default;
                 if (!SteamNetworking.ReadP2PPacket(buffer, (uint)buffer.Length, ref size, ref remote, Channel))
                     return false;
-                if (size == 52)
+                if (size == NetworkWire.PulseSize)
                 {
                     peer = remote.m_SteamID;
                     bytes = new byte[size];
@@ -365,8 +365,8 @@ namespace TeamModVersions
                 }
                 long received = 0, sent = 0;
                 bool measured = false;
-                var identity = new System.Collections.Generic.List<string>();
-                foreach (NetworkInterface  adapter in  adapters)
+                var identity = new List<string>();
+                foreach (NetworkInterface adapter in adapters)
                 {
                     try
                     {
@@ -496,7 +496,7 @@ namespace TeamModVersions
                         // published. Writing "-" into a different lobby would overwrite that
                         // lobby's data.
                         if (lobby == routeLobby)
-                            SteamMatchmaking.SetLobbyMemberData(new CSteamID(lobby), "tmv.ping", "-");
+                            SteamMatchmaking.SetLobbyMemberData(new CSteamID(lobby), SteamRouteEstimate.Key, "-");
                     }
                     catch (Exception error)
                     {

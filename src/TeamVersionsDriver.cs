@@ -617,11 +617,11 @@ public sealed class TeamVersionsDriver : MonoBehaviour
 				return false;
 			case KeyCode.UpArrow:
 				// One arrow press moves one 28 px row.
-				scroll = new Vector2(scroll.x, model.Scroll(scroll.y, -28f, view));
+				scroll = new Vector2(scroll.x, model.Scroll(scroll.y, -PanelModel.RowHeight, view));
 				e.Use();
 				return false;
 			case KeyCode.DownArrow:
-				scroll = new Vector2(scroll.x, model.Scroll(scroll.y, 28f, view));
+				scroll = new Vector2(scroll.x, model.Scroll(scroll.y, PanelModel.RowHeight, view));
 				e.Use();
 				return false;
 			case KeyCode.PageUp:
@@ -745,7 +745,7 @@ public sealed class TeamVersionsDriver : MonoBehaviour
 			float raw = ReadPhysicalWheel();
 			// One wheel step scrolls 28 px, which is one row. A step never exceeds a full
 			// viewport, and it is at least one row.
-			float delta = wheel.Sample(scale, raw, 28f, Mathf.Max(28f, height));
+			float delta = wheel.Sample(scale, raw, PanelModel.RowHeight, Mathf.Max(PanelModel.RowHeight, height));
 			if (delta != 0)
 			{
 				float before = scroll.y;
@@ -1126,37 +1126,37 @@ public sealed class TeamVersionsDriver : MonoBehaviour
 			int first = model.FirstVisible(scroll.y);
 			// Only visible rows are drawn. The extra 2 rows cover partial rows at both edges, so a
 			// 510 px viewport draws 21 rows.
-			int last = Math.Min(model.Lines.Length, first + Mathf.CeilToInt(list.height / 28f) + 2);
+			int last = Math.Min(model.Lines.Length, first + Mathf.CeilToInt(list.height / PanelModel.RowHeight) + 2);
 			for (int i = first; i < last; i++)
 			{
 				PanelLine line = model.Lines[i];
-				float y = i * 28f - scroll.y;
+				float y = i * PanelModel.RowHeight - scroll.y;
 				switch (line.Kind)
 				{
 					case PanelLineKind.Header:
-						Paint(new Rect(0f, y, rowWidth, 28f), new Color(0.16f, 0.16f, 0.14f, 1f));
-						GUI.Label(new Rect(8f, y, rowWidth - 16f, 28f), line.Text, heading!);
+						Paint(new Rect(0f, y, rowWidth, PanelModel.RowHeight), new Color(0.16f, 0.16f, 0.14f, 1f));
+						GUI.Label(new Rect(8f, y, rowWidth - 16f, PanelModel.RowHeight), line.Text, heading!);
 						break;
 					case PanelLineKind.Hint:
-						GUI.Label(new Rect(8f, y, rowWidth - 16f, 28f), line.Text, gray!);
+						GUI.Label(new Rect(8f, y, rowWidth - 16f, PanelModel.RowHeight), line.Text, gray!);
 						break;
 					case PanelLineKind.Row:
 					default:
 						ModRow row = line.Row!;
 						if ((i & 1) == 0)
-							Paint(new Rect(0f, y, rowWidth, 28f), new Color(0.105f, 0.105f, 0.095f, 1f));
-						GUI.Label(new Rect(8f, y, name - 6f, 28f), Clean(row.Name), text!);
+							Paint(new Rect(0f, y, rowWidth, PanelModel.RowHeight), new Color(0.105f, 0.105f, 0.095f, 1f));
+						GUI.Label(new Rect(8f, y, name - 6f, PanelModel.RowHeight), Clean(row.Name), text!);
 						for (int r = 0; r < row.Cells.Length; r++)
 						{
 							VersionCell cell = row.Cells[r];
-							Rect area = new(8f + name + r * width, y, Mathf.Max(1f, width - 8f), 28f);
+							Rect area = new(8f + name + r * width, y, Mathf.Max(1f, width - 8f), PanelModel.RowHeight);
 							// Arrows appear only in team mode, where there is a highest version to
 							// compare against.
 							bool pair = !model.Solo && (cell.Kind == CellKind.Top || cell.Kind == CellKind.Lower);
 							if (pair)
 							{
 								GUI.Label(
-									new Rect(area.x, y, 20f, 28f),
+									new Rect(area.x, y, 20f, PanelModel.RowHeight),
 									cell.Kind == CellKind.Top ? "↑" : "↓",
 									cell.Kind == CellKind.Top ? green! : red!);
 								area.x += 20f;
