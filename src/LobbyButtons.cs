@@ -127,43 +127,43 @@ internal sealed class LobbyButtons
         var bars = page.m_playerLobbyBars;
         // Seats keep the bars' indices, and skipped bars leave null.
         var seats = new Seat[bars.Length];
-        var hidden = new List<Bounds>();
+        var obstacles = new List<Bounds>();
         Anchor? self = null;
-        var retained = new HashSet<nint>();
+        var seen = new HashSet<nint>();
         for (var index = 0; index < bars.Length; index++)
         {
             var bar = bars[index];
             if (bar == null || bar.m_hasPlayerRoot == null) continue;
             var parent = bar.m_hasPlayerRoot.transform;
             var clothes = ReadAnchor(parent, bar.m_clothesButton);
-            var gear = Gear(parent, bar, hidden);
-            var photographed = clothes != null || gear.Length != 0 || NameDrawn(bar);
+            var gear = Gear(parent, bar, obstacles);
+            var drawn = clothes != null || gear.Length != 0 || NameDrawn(bar);
             // While the loadout is hidden, a seat gets a player only if its cosmetics button, a
             // finished gear slot or its name is drawn. A player of 0 means no button.
             var player = parent.gameObject.activeInHierarchy &&
-                (!bar.m_loadoutHidden || photographed) ? Player(bar) : 0;
+                (!bar.m_loadoutHidden || drawn) ? Player(bar) : 0;
             var local = player != 0 && bar.m_player.IsLocal;
-            var remembered = Remember(bar, parent, clothes, retained);
+            var remembered = Remember(bar, parent, clothes, seen);
             seats[index] = new(bar, parent, player, local, clothes, remembered, gear);
             if (local) self = clothes ?? remembered;
-            if (bar.m_clothesButton != null) Protect(bar.m_clothesButton.transform, hidden);
+            if (bar.m_clothesButton != null) Protect(bar.m_clothesButton.transform, obstacles);
             if (bar.m_boosterImplantSlotHolder != null)
-                Protect(bar.m_boosterImplantSlotHolder.transform, hidden);
-            if (bar.m_newClothesIcon != null) Protect(bar.m_newClothesIcon.transform, hidden);
-            Protect(parent.Find($"UI_ModListButton_{index}"), hidden);
-            AddLabel(bar.m_nickText, hidden);
-            AddLabel(bar.m_weaponsHeaderText, hidden);
-            AddLabel(bar.m_boosterImplantsHeaderText, hidden);
-            AddLabel(bar.m_statusText, hidden);
+                Protect(bar.m_boosterImplantSlotHolder.transform, obstacles);
+            if (bar.m_newClothesIcon != null) Protect(bar.m_newClothesIcon.transform, obstacles);
+            Protect(parent.Find($"UI_ModListButton_{index}"), obstacles);
+            AddLabel(bar.m_nickText, obstacles);
+            AddLabel(bar.m_weaponsHeaderText, obstacles);
+            AddLabel(bar.m_boosterImplantsHeaderText, obstacles);
+            AddLabel(bar.m_statusText, obstacles);
         }
         // Memories of bars missing from this pass are dropped.
         foreach (var key in new List<nint>(remembered.Keys)
-            .FindAll(k => !retained.Contains(k)))
+            .FindAll(k => !seen.Contains(k)))
             remembered.Remove(key);
         var camera = page.m_guiLayer?.m_menuCamera?.m_camera;
         var keep = new HashSet<int>();
         var owners = new HashSet<ulong>();
-        var taken = new List<ButtonBox>(hidden.Count);
+        var taken = new List<ButtonBox>(obstacles.Count);
         // Set again below only if the local seat gets a button.
         localChip = null;
         var measured = new List<ButtonBox>(8);
@@ -193,7 +193,7 @@ internal sealed class LobbyButtons
             taken.Clear();
             // Obstacles from every bar are held in world space and projected into this seat's root
             // space.
-            foreach (var bounds in hidden) taken.Add(Project(bounds, worldToLocal));
+            foreach (var bounds in obstacles) taken.Add(Project(bounds, worldToLocal));
             // Distance to the nearest other seat on each side.
             var rightGap = float.PositiveInfinity;
             var leftGap = float.PositiveInfinity;
@@ -233,7 +233,7 @@ internal sealed class LobbyButtons
             Apply(entry, rect.Rect, captured);
             if (seat.Local) localChip = entry;
             // The new plate becomes an obstacle, so seats placed later keep clear of this button.
-            hidden.Add(entry.Plate.bounds);
+            obstacles.Add(entry.Plate.bounds);
             keep.Add(index);
             owners.Add(rect.Player);
         }
@@ -408,30 +408,30 @@ internal sealed class LobbyButtons
     {
         var template = Template(seat.Bar) ??
             throw new InvalidOperationException("Lobby bar without a native button template");
-        var controlled = ((GuiLayer)page.m_guiLayer).AddRectComp(template.gameObject,
+        var item = ((GuiLayer)page.m_guiLayer).AddRectComp(template.gameObject,
             GuiAnchor.MiddleCenter, Vector2.zero, seat.Parent)
             .Cast<CM_Item>();
         try
         {
             // The clone stays inactive until Apply has sized and placed it.
-            controlled.gameObject.SetActive(false);
-            controlled.name = $"TeamModVersions_Compare_{slot}";
+            item.gameObject.SetActive(false);
+            item.name = $"TeamModVersions_Compare_{slot}";
             // The ID is offset by slot so each clone gets its own.
-            controlled.ID = 23_870_194 + slot;
+            item.ID = 23_870_194 + slot;
             // A new press event drops any listeners copied from the template.
-            controlled.m_onBtnPress = new();
-            controlled.OnBtnHoverChanged = null!;
-            controlled.m_showOnHover = null!;
-            controlled.m_alphaTextOnHover = controlled.m_alphaSpriteOnHover =
-                controlled.m_clickBlink = false;
-            var rect = controlled.RectTrans;
+            item.m_onBtnPress = new();
+            item.OnBtnHoverChanged = null!;
+            item.m_showOnHover = null!;
+            item.m_alphaTextOnHover = item.m_alphaSpriteOnHover =
+                item.m_clickBlink = false;
+            var rect = item.RectTrans;
             // A centred pivot lets Apply place the rect by its box centre.
             rect.anchorMin = rect.anchorMax = rect.pivot = new(.5f, .5f);
             rect.localScale = Vector3.one;
             rect.localRotation = Quaternion.identity;
 
-            var label = controlled.GetComponent<TextMeshPro>() ??
-                controlled.GetComponentInChildren<TextMeshPro>(true) ??
+            var label = item.GetComponent<TextMeshPro>() ??
+                item.GetComponentInChildren<TextMeshPro>(true) ??
                 throw new InvalidOperationException("Invite template missing TMP label");
             // A label on a child is stretched to fill the button.
             if (label.transform != rect)
@@ -446,16 +446,16 @@ internal sealed class LobbyButtons
                 moved.gameObject.SetActive(true);
             }
 
-            var hit = controlled.GetComponent<BoxCollider2D>() ?? controlled.gameObject.AddComponent<BoxCollider2D>();
+            var hit = item.GetComponent<BoxCollider2D>() ?? item.gameObject.AddComponent<BoxCollider2D>();
             // Only the one hit collider and the label's renderer stay enabled, so the template's
             // other parts neither catch presses nor draw.
-            foreach (var collider in controlled.GetComponentsInChildren<Collider2D>(true)) collider.enabled = collider == hit;
-            foreach (var sprite in controlled.GetComponentsInChildren<Renderer>(true)) sprite.enabled = sprite == label.renderer;
-            controlled.m_collider = hit;
+            foreach (var collider in item.GetComponentsInChildren<Collider2D>(true)) collider.enabled = collider == hit;
+            foreach (var sprite in item.GetComponentsInChildren<Renderer>(true)) sprite.enabled = sprite == label.renderer;
+            item.m_collider = hit;
             hit.autoTiling = false;
             hit.edgeRadius = 0;
             hit.offset = Vector2.zero;
-            controlled.SetText(ButtonLayout.Caption);
+            item.SetText(ButtonLayout.Caption);
             label.text = ButtonLayout.Caption;
             label.color = new Color32(255, 212, 76, 255);
             label.fontStyle = FontStyles.Bold;
@@ -470,7 +470,7 @@ internal sealed class LobbyButtons
 
             var plateObject = new GameObject("ComparePlate");
             plateObject.transform.SetParent(rect, false);
-            plateObject.layer = controlled.gameObject.layer;
+            plateObject.layer = item.gameObject.layer;
             var plate = plateObject.AddComponent<SpriteRenderer>();
             // All plates share one 1×1 sprite at one pixel per unit, so a plate's scale equals its
             // size in units. Example: a 120×30 box scales it to (120, 30, 1).
@@ -483,14 +483,14 @@ internal sealed class LobbyButtons
             plate.sortingOrder = label.renderer.sortingOrder;
             // The label draws one order above the plate on the same sorting layer.
             label.renderer.sortingOrder = plate.sortingOrder + 1;
-            var entry = new Entry(seat.Bar, seat.Parent, seat.Player, controlled, rect, hit, plate);
+            var entry = new Entry(seat.Bar, seat.Parent, seat.Player, item, rect, hit, plate);
             // The callback captures this entry, and Press compares it with the slot's current
             // entry.
-            controlled.OnBtnPressCallback = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<int>>
+            item.OnBtnPressCallback = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<int>>
                 ((Action<int>)(_ => Press(slot, entry)));
             return entry;
         }
-        catch { Retire(controlled); throw; }
+        catch { Retire(item); throw; }
     }
 
     private static void Apply(Entry entry, ButtonBox b, float z)

@@ -29,7 +29,7 @@ internal sealed class LobbyInventory
     private readonly Dictionary<ulong, (string Raw, ModEntry[] Mods)> peers = new();
     private ulong lobbyId;
     private ModEntry[] local;
-    private (string Value, string[] WirePartTable)? outgoing;
+    private (string Header, string[] Parts)? outgoing;
     private float nextPublish;
     // Set only when the lobby player list was read, the Steam member count
     // matched, and every listed player is a current lobby member.
@@ -74,7 +74,7 @@ internal sealed class LobbyInventory
             return [];
         }
 
-        var unique = IL2CPPChainloader.Instance.Plugins.Values
+        var loaded = IL2CPPChainloader.Instance.Plugins.Values
             .Select(plugin => plugin.Metadata)
             .Where(mod => !string.IsNullOrWhiteSpace(mod.GUID))
             .Select(mod => new ModEntry(
@@ -83,9 +83,9 @@ internal sealed class LobbyInventory
                 mod.Version?.ToString() ?? string.Empty))
             .OrderBy(mod => mod.Id, StringComparer.Ordinal)
             .ToArray();
-        if (local is null || !local.SequenceEqual(unique))
+        if (local is null || !local.SequenceEqual(loaded))
         {
-            local = unique;
+            local = loaded;
             // Nulled before encoding so a failed encode leaves it null. The publish step then
             // writes "-" instead of an older list.
             outgoing = null;
@@ -150,14 +150,14 @@ internal sealed class LobbyInventory
                 // Every part is compared with what Steam holds, and one mismatch rewrites the
                 // whole set. Writing the header last means a reader that sees a new header finds
                 // the matching parts.
-                if (wire.Value != Read(mySteam, VersionKey)
-                    || wire.WirePartTable.Where((part, index) => part != Read(mySteam, InventoryWire.PartKey(index))).Any())
+                if (wire.Header != Read(mySteam, VersionKey)
+                    || wire.Parts.Where((part, index) => part != Read(mySteam, InventoryWire.PartKey(index))).Any())
                 {
-                    for (int index = 0; index < wire.WirePartTable.Length; index++)
+                    for (int index = 0; index < wire.Parts.Length; index++)
                     {
-                        SteamMatchmaking.SetLobbyMemberData(lobbyRef, InventoryWire.PartKey(index), wire.WirePartTable[index]);
+                        SteamMatchmaking.SetLobbyMemberData(lobbyRef, InventoryWire.PartKey(index), wire.Parts[index]);
                     }
-                    SteamMatchmaking.SetLobbyMemberData(lobbyRef, VersionKey, wire.Value);
+                    SteamMatchmaking.SetLobbyMemberData(lobbyRef, VersionKey, wire.Header);
                 }
             }
             else if (Read(mySteam, VersionKey) != "-")

@@ -95,10 +95,10 @@ internal sealed class LobbyNetworkHud{
       r.sortingLayerID=plate.sortingLayerID;r.sortingOrder=plate.sortingOrder+(tab?2:1);
     }
     void Attach(Seat seat,TMPro.TextMeshPro template,int slot){
-      var retained=UnityEngine.Object.Instantiate((UnityEngine.Object)template,seat.Root,false);
+      var clone=UnityEngine.Object.Instantiate((UnityEngine.Object)template,seat.Root,false);
       // The clone comes back as a plain Object and is rewrapped by its native pointer as
       // TextMeshPro.
-      var label=seat.Label=new TMPro.TextMeshPro(retained.Pointer);try{
+      var label=seat.Label=new TMPro.TextMeshPro(clone.Pointer);try{
         label.gameObject.SetActive(false);
         label.gameObject.name=$"ConflictModList_Network_{slot}";label.enabled=true;label.renderer.enabled=true;
         label.fontStyle&=~FontStyles.UpperCase;label.enableAutoSizing=false;
@@ -159,14 +159,13 @@ internal sealed class LobbyNetworkHud{
                     seat.Rendered=seat.Text;
                 }
                 if(rowReady){
-                    var anchorTransform=controlTransform;
-                    var localPost=anchorTransform.TransformPoint(new(controlRect.xMin,controlRect.yMax,controlScale));
-                    var inRow=seat.Root.InverseTransformPoint(localPost);
+                    var worldPoint=controlTransform.TransformPoint(new(controlRect.xMin,controlRect.yMax,controlScale));
+                    var inRow=seat.Root.InverseTransformPoint(worldPoint);
                     // Lift by two screen pixels when the camera can measure them,
                     // otherwise by two local units.
                     var lift=2f;
                     if(camera!=null){
-                        var screenBasis=camera.WorldToScreenPoint(localPost);
+                        var screenBasis=camera.WorldToScreenPoint(worldPoint);
                         var screenUp=camera.WorldToScreenPoint(
                             seat.Root.TransformPoint(inRow+Vector3.up));
                         // The number of screen pixels per local unit of the seat root. At 0.5

@@ -129,14 +129,14 @@ namespace TeamModVersions { internal sealed class NetworkService {
 			for (int drained = 0; drained < 4 && io.Receive(out ulong from, out byte[] bytes); drained++) {
 				if (!peers.TryGetValue(from, out var peer)) continue;
 				int rt = peer.Edge.Route;
-				if (!(rt is >= 1 and <= 4) || peer.Report == null || now > peer.Expires || !NetworkWire.Decode(bytes, out var str) || str.Issued == 0) continue;
-				var age = serverNow - str.Issued;
+				if (!(rt is >= 1 and <= 4) || peer.Report == null || now > peer.Expires || !NetworkWire.Decode(bytes, out var pulse) || pulse.Issued == 0) continue;
+				var age = serverNow - pulse.Issued;
 				// Probe age must be between -1 and 15 seconds of extrapolated server time.
 				if (age < -1 || age > 15) continue;
 				// Probes from an older peer epoch or aimed at an older local epoch are dropped, so
 				// a restarted side never feeds the new link.
-				if (str.Lobby != scope.Lobby || str.Session != scope.Session || str.ToEpoch != epoch || str.FromEpoch != peer.Epoch) continue;
-				peer.Link.Receive(str, now);
+				if (pulse.Lobby != scope.Lobby || pulse.Session != scope.Session || pulse.ToEpoch != epoch || pulse.FromEpoch != peer.Epoch) continue;
+				peer.Link.Receive(pulse, now);
 			}
 		}
 
@@ -205,7 +205,7 @@ namespace TeamModVersions { internal sealed class NetworkService {
 			// ---- 参考权威语义：估算属于上一个采完整样本的刷新周期；超过 15 秒不可当作「已应用」显示 ----
 			if (now - sampled > 15) return new[] { $"网络：采样已过期（上次采样 #{sampleSeq} {Ago(now - sampled)}）" };
 			if (selected == 0) selected = scope.Self;
-			string Rate(int @in) => @in < 0 ? "未知" : @in == 0 ? "0 KiB/s" : @in < 1024 ? "<1 KiB/s" : Num(@in / 1024d, "0.#") + " KiB/s";
+			string Rate(int rate) => rate < 0 ? "未知" : rate == 0 ? "0 KiB/s" : rate < 1024 ? "<1 KiB/s" : Num(rate / 1024d, "0.#") + " KiB/s";
 			string Who(ulong id) {
 				string raw = name(id) ?? "";
 				var part = new StringBuilder();
@@ -261,9 +261,9 @@ namespace TeamModVersions { internal sealed class NetworkService {
 
 		/// <summary>槽位文本：本机、队友或 BOT 的网络摘要。</summary>
 		internal string SlotText(ulong id, bool local, bool bot) {
-			string loss(NetworkEdge i) => i.Rx >= 0 || i.Tx >= 0 ? $"缺收 {Pct(i.Rx)}　缺发 {Pct(i.Tx)}" : "缺收/缺发 未知";
+			string loss(NetworkEdge edge) => edge.Rx >= 0 || edge.Tx >= 0 ? $"缺收 {Pct(edge.Rx)}　缺发 {Pct(edge.Tx)}" : "缺收/缺发 未知";
 			// Below 1024 the rate is shown in B/s. From 1048576 up, the decimal is dropped.
-			string flow(int q) => q < 0 ? "未知" : q == 0 ? "0 KiB/s" : q >= 1024 ? Num(q / 1024d, q < 1048576 ? "0.#" : "0") + " KiB/s" : $"{q} B/s";
+			string flow(int rate) => rate < 0 ? "未知" : rate == 0 ? "0 KiB/s" : rate >= 1024 ? Num(rate / 1024d, rate < 1048576 ? "0.#" : "0") + " KiB/s" : $"{rate} B/s";
 			if (bot) return "BOT · 网络\n无独立网络连接";
 			var lines = new List<string>();
 			bool self = local || (id != 0 && id == scope.Self);

@@ -137,11 +137,11 @@ internal static partial class SteamRouteEstimate
     }
 
     // 每个队友的每种结论第一次出现时报一行，随后相同的不再重复。
-    private static int Note(ulong peer, int member, string key, string text, int ms = -1)
+    private static int Note(ulong id, int member, string key, string text, int ms = -1)
     {
         // The key holds both the teammate and the conclusion. A switch from game to lobby source,
         // or from ok to reject, therefore logs a new line.
-        if (reported.Add($"{peer}/{key}")) Plugin.Logger.LogInfo($"[Steam 路由估值] 大厅成员 #{member}：{text}");
+        if (reported.Add($"{id}/{key}")) Plugin.Logger.LogInfo($"[Steam 路由估值] 大厅成员 #{member}：{text}");
         return ms;
     }
 

@@ -60,10 +60,10 @@ public sealed class TeamVersionsDriver : MonoBehaviour
 	private GUIStyle? text;
 	private GUIStyle? heading;
 	private GUIStyle? nameRun;
-	private GUIStyle? green;
-	private GUIStyle? red;
-	private GUIStyle? gray;
-	private GUIStyle? close;
+	private GUIStyle? bright;
+	private GUIStyle? highlight;
+	private GUIStyle? muted;
+	private GUIStyle? closeStyle;
 	private ulong headerLocalId;
 	private bool panelHeld;
 	private bool frameDown;
@@ -1059,14 +1059,14 @@ public sealed class TeamVersionsDriver : MonoBehaviour
 		}
 		text = baseStyle;
 		heading = bold;
-		close = center;
+		closeStyle = center;
 		nameRun = new GUIStyle(bold)
 		{
 			richText = false
 		};
-		green = Tint(baseStyle, new Color(0.92f, 0.91f, 0.85f));
-		red = Tint(baseStyle, Accent);
-		gray = Tint(baseStyle, new Color(0.78f, 0.78f, 0.74f));
+		bright = Tint(baseStyle, new Color(0.92f, 0.91f, 0.85f));
+		highlight = Tint(baseStyle, Accent);
+		muted = Tint(baseStyle, new Color(0.78f, 0.78f, 0.74f));
 	}
 
 	private static GUIStyle Tint(GUIStyle baseStyle, Color color)
@@ -1088,8 +1088,8 @@ public sealed class TeamVersionsDriver : MonoBehaviour
 		Paint(close, hover
 			? new Color(0.42f, 0.34f, 0.11f, 1f)
 			: new Color(0.2f, 0.2f, 0.17f, 1f));
-		GUI.Label(close, lifetime.MouseActions ? "关闭" : "Esc", this.close!);
-		GUI.Label(new Rect(20f, 48f, w - 40f, 28f), model.Status, gray!);
+		GUI.Label(close, lifetime.MouseActions ? "关闭" : "Esc", closeStyle!);
+		GUI.Label(new Rect(20f, 48f, w - 40f, 28f), model.Status, muted!);
 
 		// 模组名列占 32%，其余宽度由各玩家列等分。
 		float name = w * 0.32f;
@@ -1108,7 +1108,7 @@ public sealed class TeamVersionsDriver : MonoBehaviour
 			if (column.Id == selected)
 			{
 				Paint(new Rect(area.x, area.yMax - 2f, area.width, 2f), Accent);
-				GUI.Label(new Rect(area.x, area.y, 43f, area.height), "所选", red!);
+				GUI.Label(new Rect(area.x, area.y, 43f, area.height), "所选", highlight!);
 				area.x += 43f;
 				area.width = Mathf.Max(1f, area.width - 43f);
 			}
@@ -1138,7 +1138,7 @@ public sealed class TeamVersionsDriver : MonoBehaviour
 						GUI.Label(new Rect(8f, y, rowWidth - 16f, PanelModel.RowHeight), line.Text, heading!);
 						break;
 					case PanelLineKind.Hint:
-						GUI.Label(new Rect(8f, y, rowWidth - 16f, PanelModel.RowHeight), line.Text, gray!);
+						GUI.Label(new Rect(8f, y, rowWidth - 16f, PanelModel.RowHeight), line.Text, muted!);
 						break;
 					case PanelLineKind.Row:
 					default:
@@ -1158,12 +1158,12 @@ public sealed class TeamVersionsDriver : MonoBehaviour
 								GUI.Label(
 									new Rect(area.x, y, 20f, PanelModel.RowHeight),
 									cell.Kind == CellKind.Top ? "↑" : "↓",
-									cell.Kind == CellKind.Top ? green! : red!);
+									cell.Kind == CellKind.Top ? bright! : highlight!);
 								area.x += 20f;
 								area.width = Mathf.Max(1f, area.width - 20f);
 							}
-							GUI.Label(area, Clean(cell.Text), cell.Kind == CellKind.Top ? green! :
-								cell.Kind == CellKind.Lower ? red! : gray!);
+							GUI.Label(area, Clean(cell.Text), cell.Kind == CellKind.Top ? bright! :
+								cell.Kind == CellKind.Lower ? highlight! : muted!);
 						}
 						break;
 				}
@@ -1181,7 +1181,7 @@ public sealed class TeamVersionsDriver : MonoBehaviour
 			model.Solo
 				? "Esc 退出 · 滚轮或 ↑↓/PgUp/PgDn/Home/End 滚动 · 只列本机已加载的插件"
 				: "↑ 已知最高    ↓ 低于最高    F 全部/差异    滚轮 / 方向键滚动    Esc 关闭",
-			gray!);
+			muted!);
 	}
 
 	[HideFromIl2Cpp]

@@ -3,9 +3,9 @@ using System.Text.RegularExpressions;
 namespace TeamModVersions;
 
 /// <summary>
-/// Agree is the highest known version (shown as Top, ↑) and Differ a lower one (Lower, ↓).
+/// Top is the highest known version (↑) and Lower a lower one (↓).
 /// </summary>
-internal enum CellKind { NotSynced, NotReported, UnknownVersion, Agree, Differ, Top = Agree, Lower = Differ }
+internal enum CellKind { NotSynced, NotReported, UnknownVersion, Top, Lower }
 
 internal sealed record VersionCell(string Text, CellKind Kind);
 
@@ -88,16 +88,16 @@ internal static class Matrix {
             for (int player = 0; player < players.Count; player++) cells[player] = entries[player] is null
                 ? players[player].Mods is null ? new VersionCell("未同步", CellKind.NotSynced) : new VersionCell("未报告", CellKind.NotReported)
                 : parsed[player] is null ? new VersionCell("版本未知", CellKind.UnknownVersion)
-                : new VersionCell(entries[player]!.Version, parsed[player]!.CompareTo(winner) == 0 ? CellKind.Agree : CellKind.Differ);
+                : new VersionCell(entries[player]!.Version, parsed[player]!.CompareTo(winner) == 0 ? CellKind.Top : CellKind.Lower);
             // Ordinal-first name, so the label does not depend on player order.
             var name = entries.Where(x => x is not null && !string.IsNullOrWhiteSpace(x.Name)).Select(x => x!.Name).OrderBy(n => n, StringComparer.Ordinal).FirstOrDefault() ?? id;
             return new ModRow(id, name, entries.Count(x => x is not null), cells);
         }).ToArray();
         static ModRow[] Sort(IEnumerable<ModRow> rows) => rows.OrderByDescending(row => row.Players)
             .ThenBy(row => row.Name, StringComparer.OrdinalIgnoreCase).ThenBy(row => row.Id, StringComparer.Ordinal).ToArray();
-        // Agree compares numerically, so the text check keeps "1.2" and "1.2.0" out of matches.
+        // Top compares numerically, so the text check keeps "1.2" and "1.2.0" out of matches.
         bool confirmedUnanimous(ModRow row) => rosterConfirmed && players.Count > 0 && row.Players == players.Count
-            && row.Cells.All(cell => cell.Kind == CellKind.Agree && string.Equals(cell.Text, row.Cells[0].Text, StringComparison.Ordinal));
+            && row.Cells.All(cell => cell.Kind == CellKind.Top && string.Equals(cell.Text, row.Cells[0].Text, StringComparison.Ordinal));
         var differences = Sort(rows.Where(row => !confirmedUnanimous(row)));
         var matches = showMatches ? Sort(rows.Where(confirmedUnanimous)) : System.Array.Empty<ModRow>();
         return new ModSections(differences, matches);
