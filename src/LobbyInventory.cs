@@ -99,8 +99,7 @@ internal sealed class LobbyInventory
             nextPublish = 0;
         }
         var localName = Name(me.NickName, "本机") + "（你）";
-        var lobby = SNet.IsInLobby ? (long?)(SNet.Lobby?.Identifier?.ID ?? 0UL) : null;
-        ulong lobbyValue = (ulong)(lobby ?? 0L);
+        ulong lobbyValue = SNet.IsInLobby ? SNet.Lobby?.Identifier?.ID ?? 0UL : 0UL;
         // Not being in a lobby and a missing lobby ID both arrive here as 0.
         if (lobbyValue == 0)
         {

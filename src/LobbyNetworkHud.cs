@@ -18,8 +18,8 @@ internal sealed class LobbyNetworkHud{
     sealed class Seat{
       internal CM_PlayerLobbyBar Bar;internal Transform Root;internal ulong Id;
       internal bool Bot,Local,Ready,Warned,HadChip;internal string Text,Rendered,State;
-      internal TMPro.TextMeshPro Label;           
-      internal Transform Plate; 
+      internal TextMeshPro Label;
+      internal Transform Plate;
       internal void Reset(){
         // Deactivated first because Destroy takes effect only at the end of the frame. The plate
         // and rules are children of the label and go with it.
@@ -81,7 +81,7 @@ internal sealed class LobbyNetworkHud{
     // One rule along the top edge of a plate; the tab is a short accent at its
     // left end.
     static void Rule(
-      UnityEngine.SpriteRenderer plate,Transform parent,Sprite sprite,int layer,bool tab,bool bot
+      SpriteRenderer plate,Transform parent,Sprite sprite,int layer,bool tab,bool bot
     ){
       var width=tab?FieldTerminalTheme.TabWidth:1f;const float height=FieldTerminalTheme.RuleHeight;
       var o=new GameObject(tab?"ChannelTab":"HeaderRule"){layer=layer};var t=o.transform;
@@ -90,15 +90,15 @@ internal sealed class LobbyNetworkHud{
       // top-left edge. For the tab, x = (0.23 - 1) / 2 = -0.385, which puts its left edge at -0.5.
       // y = (1 - 0.025) / 2 = 0.4875, which puts its top edge at 0.5.
       t.localPosition=new Vector3((width-1)/2,(1f-height)/2,0);t.localScale=new Vector3(width,height,1);
-      var r=o.AddComponent<UnityEngine.SpriteRenderer>();r.sprite=sprite;
+      var r=o.AddComponent<SpriteRenderer>();r.sprite=sprite;
       r.color=Tint(tab&&!bot?FieldTerminalTheme.Accent:FieldTerminalTheme.Quiet,tab?1:0.4f);
       r.sortingLayerID=plate.sortingLayerID;r.sortingOrder=plate.sortingOrder+(tab?2:1);
     }
-    void Attach(Seat seat,TMPro.TextMeshPro template,int slot){
+    void Attach(Seat seat,TextMeshPro template,int slot){
       var clone=UnityEngine.Object.Instantiate((UnityEngine.Object)template,seat.Root,false);
       // The clone comes back as a plain Object and is rewrapped by its native pointer as
       // TextMeshPro.
-      var label=seat.Label=new TMPro.TextMeshPro(clone.Pointer);try{
+      var label=seat.Label=new TextMeshPro(clone.Pointer);try{
         label.gameObject.SetActive(false);
         label.gameObject.name=$"ConflictModList_Network_{slot}";label.enabled=true;label.renderer.enabled=true;
         label.fontStyle&=~FontStyles.UpperCase;label.enableAutoSizing=false;
@@ -111,7 +111,7 @@ internal sealed class LobbyNetworkHud{
         var current=label.rectTransform;current.anchorMin=current.anchorMax=new Vector2(0.5f,0.5f);current.pivot=Vector2.zero;
         var plateObject=new GameObject("NetworkPlate");plateObject.transform.SetParent(current,false);
         plateObject.layer=label.gameObject.layer;
-        var sprite=plateObject.AddComponent<UnityEngine.SpriteRenderer>();
+        var sprite=plateObject.AddComponent<SpriteRenderer>();
         // A one-pixel rect at one pixel per unit makes a 1x1 unit sprite, so the plate's scale
         // equals its size.
         if(square==null)square=Sprite.Create(Texture2D.whiteTexture,new Rect(0,0,1,1),new Vector2(.5f,.5f),1,0,SpriteMeshType.FullRect);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 
 namespace TeamModVersions;
 
@@ -26,7 +27,7 @@ static class NameMarkup
     internal static NameRun[] FromRendered(IReadOnlyList<NameChar> chars)
     {
         var runs = new List<NameRun>();
-        var buf = new System.Text.StringBuilder();
+        var buf = new StringBuilder();
         Rgb? curColor = null;
         int count = 0;
 
@@ -91,7 +92,7 @@ static class NameMarkup
     {
         if (string.IsNullOrEmpty(raw)) return [];
         var runs = new List<NameRun>();
-        var buf = new System.Text.StringBuilder();
+        var buf = new StringBuilder();
         var colors = new List<Rgb?>();
         int upper = 0, lower = 0;
         Rgb? fragColor = null;
@@ -238,7 +239,7 @@ static class NameMarkup
     static Rgb? Current(List<Rgb?> colors)
         => colors.Count == 0 ? null : colors[^1];
 
-    static void Flush(List<NameRun> runs, System.Text.StringBuilder buffer, Rgb? color,
+    static void Flush(List<NameRun> runs, StringBuilder buffer, Rgb? color,
         bool upper = false, bool lower = false)
     {
         if (buffer.Length == 0) return;
@@ -296,7 +297,7 @@ static class NameMarkup
     /// <summary>Concatenate the text of runs.</summary>
     internal static string Plain(NameRun[] runs)
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         foreach (var r in runs) sb.Append(r.Text);
         return sb.ToString();
     }

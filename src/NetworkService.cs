@@ -273,12 +273,12 @@ namespace TeamModVersions { internal sealed class NetworkService {
 				lines.Add("收 " + flow(host ? hostRx : rx));
 				lines.Add("发 " + flow(host ? hostTx : tx));
 				lines.Add(scope.Self == 0 ? "大厅名单未就绪" : session ? $"采样 #{sampleSeq} · {Ago(now - sampled)}" : "采样 " + Ago(now - sampled) + "（过期）");
-					var notes = new List<string>();
-					if (host) notes.Add(hostRx < 0 || hostTx < 0 ? "网卡待采样" : "游戏计数未确认");
-					else if (!observable) notes.Add("计数未确认");
-					else if (rx < 0 || tx < 0) notes.Add("等待读数");
-					if (session && peers.Count == 0 && Fits(notes, "无共享真人")) notes.Add("无共享真人");
-					if (notes.Count > 0) lines.Add(string.Join("·", notes));
+				var notes = new List<string>();
+				if (host) notes.Add(hostRx < 0 || hostTx < 0 ? "网卡待采样" : "游戏计数未确认");
+				else if (!observable) notes.Add("计数未确认");
+				else if (rx < 0 || tx < 0) notes.Add("等待读数");
+				if (session && peers.Count == 0 && Fits(notes, "无共享真人")) notes.Add("无共享真人");
+				if (notes.Count > 0) lines.Add(string.Join("·", notes));
 				return Join(lines);
 			}
 			lines.Add("队友");

@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Net.NetworkInformation;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using HarmonyLib;
@@ -99,15 +100,15 @@ namespace TeamModVersions
             private static NetworkTotal SteamBytes()
             {
                 return new NetworkTotal(
-                    System.Threading.Interlocked.Read(ref steamRx),
-                    System.Threading.Interlocked.Read(ref steamTx),
+                    Interlocked.Read(ref steamRx),
+                    Interlocked.Read(ref steamTx),
                     NetworkSource.Steam);
             }
             private static NetworkTotal GameBytes()
             {
                 return new NetworkTotal(
-                    System.Threading.Interlocked.Read(ref gameRx),
-                    System.Threading.Interlocked.Read(ref gameTx),
+                    Interlocked.Read(ref gameRx),
+                    Interlocked.Read(ref gameTx),
                     NetworkSource.Game);
             }
             /// <summary>
@@ -456,22 +457,22 @@ namespace TeamModVersions
             private static void AfterRead(bool __result, uint pcubMsgSize, int nChannel)
             {
                 if (__result && nChannel != Channel && pcubMsgSize > 0)
-                    System.Threading.Interlocked.Add(ref steamRx, pcubMsgSize);
+                    Interlocked.Add(ref steamRx, pcubMsgSize);
             }
             private static void AfterSend(bool __result, uint cubData, int nChannel)
             {
                 if (__result && nChannel != Channel && cubData > 0)
-                    System.Threading.Interlocked.Add(ref steamTx, cubData);
+                    Interlocked.Add(ref steamTx, cubData);
             }
             private static void AfterGameSend(Il2CppStructArray<byte> bytes)
             {
                 if (bytes != null && bytes.Length > 0)
-                    System.Threading.Interlocked.Add(ref gameTx, bytes.Length);
+                    Interlocked.Add(ref gameTx, bytes.Length);
             }
             private static void AfterGameReceive(uint size)
             {
                 if (size > 0)
-                    System.Threading.Interlocked.Add(ref gameRx, size);
+                    Interlocked.Add(ref gameRx, size);
             }
             /// <summary>
             /// The hooks are dropped even if unpatching throws, so a later Install starts fresh.

@@ -32,7 +32,7 @@ internal sealed record ModVersion(int Major, int Minor, int Patch, int Revision,
             && !int.TryParse(match.Groups[i + 1].Value, System.Globalization.NumberStyles.None,
                 System.Globalization.CultureInfo.InvariantCulture, out parts[i])) return null;
         return new ModVersion(parts[0], parts[1], parts[2], parts[3],
-            match.Groups[5].Success ? match.Groups[5].Value.Split('.') : System.Array.Empty<string>());
+            match.Groups[5].Success ? match.Groups[5].Value.Split('.') : Array.Empty<string>());
     }
 
     public int CompareTo(ModVersion? other) {
@@ -99,7 +99,7 @@ internal static class Matrix {
         bool confirmedUnanimous(ModRow row) => rosterConfirmed && players.Count > 0 && row.Players == players.Count
             && row.Cells.All(cell => cell.Kind == CellKind.Top && string.Equals(cell.Text, row.Cells[0].Text, StringComparison.Ordinal));
         var differences = Sort(rows.Where(row => !confirmedUnanimous(row)));
-        var matches = showMatches ? Sort(rows.Where(confirmedUnanimous)) : System.Array.Empty<ModRow>();
+        var matches = showMatches ? Sort(rows.Where(confirmedUnanimous)) : Array.Empty<ModRow>();
         return new ModSections(differences, matches);
     }
 }
