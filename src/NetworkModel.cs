@@ -3,7 +3,7 @@ using System;
 
 namespace TeamModVersions;
 
-// The LAN-health wire contract: three small immutable values and the exact
+// The lobby network wire contract: three small immutable values and the exact
 // byte layout the lobby data field carries.  Every rate is whole bytes/sec,
 // and signed rtt/jitter carry -1 for "no sample".  Nothing here knows the
 // game's network objects.
@@ -14,7 +14,7 @@ internal readonly record struct NetworkScope(
 internal readonly record struct NetworkRoster(
     NetworkScope Scope, ulong[] Members, uint ServerTime);
 
-// Peer is the local (Self) peer's correspondent.  Age is how many pulses have
+// Peer is the local (Self) peer's correspondent.  Age is how many seconds have
 // passed since the observation; a fresh observation is always age 0.
 internal readonly record struct NetworkEdge(
     ulong Peer, int Route, int Rtt, int Jitter, int Rx, int Tx, int Age = 0)
@@ -37,15 +37,15 @@ internal readonly record struct NetworkEdge(
 }
 
 // Epoch identifies a report generation.  Rates are in and out bytes/sec
-// across whichever peers the sampler could see; Issued is the local monotonic
-// clock in milliseconds.
+// across whichever peers the sampler could see; Issued is Steam's server time
+// in seconds.
 internal sealed record NetworkReport(
     ulong Epoch, uint Issued, int InRate, int OutRate,
     NetworkEdge[] Edges);
 
-// One probe of a reliable session.  Seq is the probe's 1-based position and 0
-// means "no sample" as in the rest of this contract.  Times are local
-// monotonic milliseconds on their own clock.
+// One probe of a P2P session.  Seq is the probe's 1-based position and 0
+// means "no sample" as in the rest of this contract.  HoldMs is
+// milliseconds on the sender's own clock; Issued is Steam's server time in seconds.
 internal readonly record struct NetworkPulse(
     ulong Lobby, uint Session, ulong FromEpoch, ulong ToEpoch,
     uint Seq, uint Ack, int HoldMs, int Loss, uint Issued = 0);

@@ -202,7 +202,7 @@ namespace TeamModVersions { internal sealed class NetworkService {
 		/// <summary>详情面板行：本机流量、所选玩家的来源及其到其他成员的链路。</summary>
 		internal string[] Lines(ulong selected, Func<ulong, string> name) {
 			if (scope.Self == 0) return new[] { "网络：等待有效的 Steam 大厅名单" };
-			// ---- 参考权威语义：估算属于上一个采完整样本的刷新周期；超过 15 秒不可当作「已应用」显示 ----
+			// 估算属于上一个采完整样本的刷新周期；超过 15 秒不可当作「已应用」显示。
 			if (now - sampled > 15) return new[] { $"网络：采样已过期（上次采样 #{sampleSeq} {Ago(now - sampled)}）" };
 			if (selected == 0) selected = scope.Self;
 			string Rate(int rate) => rate < 0 ? "未知" : rate == 0 ? "0 KiB/s" : rate < 1024 ? "<1 KiB/s" : Num(rate / 1024d, "0.#") + " KiB/s";

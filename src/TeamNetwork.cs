@@ -18,11 +18,11 @@ namespace TeamModVersions
 {
     internal sealed class TeamNetwork
     {
+        private readonly NetworkService service;
         /// <summary>
         /// Failures back off for 5 seconds. Until then Tick returns immediately, so a failing Steam
         /// or game call is not retried every frame.
         /// </summary>
-        private readonly NetworkService service;
         private float retryAt;
 
         private readonly SteamIO io = new SteamIO();

@@ -662,7 +662,6 @@ public sealed class TeamVersionsDriver : MonoBehaviour
 		}
 		// 未开启鼠标操作时不读主键，当作没有读到。
 		bool down = false;
-		// With mouse actions off, the button counts as unread.
 		bool read = lifetime.MouseActions && TryButton(current, out down);
 		// 面板关闭后还没松开的按压继续交给 ownedPress 追踪，直到松开。
 		if (ownedPress.Armed)
