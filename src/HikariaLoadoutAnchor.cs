@@ -1,4 +1,3 @@
-using HarmonyLib;
 using TMPro;
 using UnityEngine;
 
@@ -8,9 +7,9 @@ internal static class HikariaLoadoutAnchor
 {
     internal static Vector3 Fallback(TextMeshPro template, RectTransform card)
     {
-        RectTransform rt = ((TMP_Text)template).rectTransform;
+        RectTransform rt = template.rectTransform;
         Vector2 pivot = rt.pivot;
-        Vector3 localScale = ((Transform)card).localScale;
+        Vector3 localScale = card.localScale;
         // Pivot 0.5 at scale 1 gives x = 1025.
         float x = 1525f - pivot.x * 1000f * localScale.x;
         // Offset scales with the card's y scale; pivot.y 1 drops the template-height term.

@@ -1,12 +1,10 @@
 using System.Runtime.InteropServices;
 using CellMenu;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using SNetwork;
 using Steamworks;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace TeamModVersions;
 
@@ -408,7 +406,7 @@ internal sealed class LobbyButtons
     {
         var template = Template(seat.Bar) ??
             throw new InvalidOperationException("Lobby bar without a native button template");
-        var item = ((GuiLayer)page.m_guiLayer).AddRectComp(template.gameObject,
+        var item = page.m_guiLayer.AddRectComp(template.gameObject,
             GuiAnchor.MiddleCenter, Vector2.zero, seat.Parent)
             .Cast<CM_Item>();
         try

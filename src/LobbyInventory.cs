@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx;
-using BepInEx.Bootstrap;
 using BepInEx.Unity.IL2CPP;
 using Steamworks;
 using SNetwork;

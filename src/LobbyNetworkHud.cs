@@ -3,7 +3,6 @@ using CellMenu;
 using SNetwork;
 using TMPro;
 using UnityEngine;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace TeamModVersions;
 

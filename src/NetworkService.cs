@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using UnityEngine;
 
 namespace TeamModVersions { internal sealed class NetworkService {
 		private readonly INetworkIO io;

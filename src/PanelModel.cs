@@ -3,12 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Unity.IL2CPP;
-using Modules;
-using SNetwork;
-using TMPro;
-using UnityEngine;
 
 namespace TeamModVersions;
 

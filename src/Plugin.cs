@@ -5,7 +5,6 @@ using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
 using CellMenu;
 using HarmonyLib;
-using UnityEngine;
 
 namespace TeamModVersions;
 

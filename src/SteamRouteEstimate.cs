@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using SNetwork;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppInterop.Runtime;
 
 namespace TeamModVersions;
 

@@ -10,9 +10,6 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using HarmonyLib;
 using Steamworks;
 using SNetwork;
-using BepInEx.Logging;
-using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace TeamModVersions
 {

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using CellMenu;
-using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Attributes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using SNetwork;
