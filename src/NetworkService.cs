@@ -127,8 +127,7 @@ namespace TeamModVersions { internal sealed class NetworkService {
 			// seconds when closed.
 			for (int drained = 0; drained < 4 && io.Receive(out ulong from, out byte[] bytes); drained++) {
 				if (!peers.TryGetValue(from, out var peer)) continue;
-				int rt = peer.Edge.Route;
-				if (!(rt is >= 1 and <= 4) || peer.Report == null || now > peer.Expires || !NetworkWire.Decode(bytes, out var pulse) || pulse.Issued == 0) continue;
+				if (!(peer.Edge.Route is >= 1 and <= 4) || peer.Report == null || now > peer.Expires || !NetworkWire.Decode(bytes, out var pulse) || pulse.Issued == 0) continue;
 				var age = serverNow - pulse.Issued;
 				// Probe age must be between -1 and 15 seconds of extrapolated server time.
 				if (age < -1 || age > 15) continue;

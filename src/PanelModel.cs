@@ -82,8 +82,6 @@ internal sealed class PanelModel {
         int synced = columns.Count(c => c.Mods != null);
         List<PanelLine> lines = new();
         ModSections display = all;
-        bool filterEmpty;
-        string status;
         if (solo) {
             lines.Add(new(PanelLineKind.Header, null, $"本机已加载的 BepInEx 插件 · {total}"));
             if (collectionEmpty) lines.Add(new(PanelLineKind.Hint, null, LocalEmptyHint(columns)));
@@ -107,9 +105,9 @@ internal sealed class PanelModel {
             if (!showAll) display = new(all.Differences, Array.Empty<ModRow>());
         }
         // True only when reported plugins exist and the filter hides all of them.
-        filterEmpty = !solo && !showAll && all.Differences.Length == 0 && all.Matches.Length > 0;
+        bool filterEmpty = !solo && !showAll && all.Differences.Length == 0 && all.Matches.Length > 0;
         // A sync error takes priority over any notice, and a notice over the default text.
-        status = syncError ? "同步暂不可用，正在重试。" : notice ?? (solo
+        string status = syncError ? "同步暂不可用，正在重试。" : notice ?? (solo
             ? $"本机 {total} 个插件 · 单机 / BOT 模式不比较队友"
             : $"已同步 {synced}/{columns.Length} 人 · 仅比较已加载的 BepInEx 插件" + (filterEmpty ? " · 按 F 查看全部" : string.Empty));
         return new(columns, display, lines.ToArray(), solo,
